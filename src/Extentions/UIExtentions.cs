@@ -1,0 +1,6 @@
+namespace Resto.Front.Api.DojoPaymentPlugin.Extentions
+{
+    internal static class UIExtentions
+    {
+    }
+}

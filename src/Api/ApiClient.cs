@@ -1,6 +1,7 @@
 using Dojo.Net.EPOS.Server;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Resto.Front.Api.DojoPaymentPlugin.Api {
     internal sealed class ApiClient : IDisposable {
@@ -39,9 +40,11 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api {
 #pragma warning restore CS0618 // Type or member is obsolete
                 };
                 DojoApiServer = new DojoApiServer();
-                // Not awaited. The catch below sees only synchronous exceptions, not later faults
-                // of the task.
-                DojoConnector.StartAsync(DojoApiServer, CancellationTokenSource.Token);
+                // Not awaited. The catch below sees only synchronous exceptions; later faults of the
+                // task are logged by the continuation.
+                DojoConnector.StartAsync(DojoApiServer, CancellationTokenSource.Token).ContinueWith(
+                    task => PluginContext.Log.Error("Dojo ApiClient connection failed", task.Exception.GetBaseException()),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
             catch(Exception ex) {
                 PluginContext.Log.Error("Dojo ApiClient connection failed", ex);

@@ -124,7 +124,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
                     {
                         ReceiptLines = FullBillExtension.GetHeaderReceiptLines().ToList()
                     },
-                    BillItems = SessionHelper.Instance.GetBills().First(b => b.Key == request.Params.SessionId).Value,
+                    BillItems = bill,
                     Footer = new BillSection
                     {
                         ReceiptLines = FullBillExtension.GetFooterReceiptLines().ToList()
@@ -292,7 +292,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
                     throw new TablesException(TablesErrorCode.PaymentNotRecorded, DojoPATResources.NeedToCloseOrderScreen);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is TablesException))
             {
                 throw new TablesException(TablesErrorCode.PaymentNotRecorded, DojoPATResources.PaymentNotRecorded, ex);
             }

@@ -82,8 +82,9 @@ namespace Host
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                if (line.Trim().Length > 0)
-                    Console.WriteLine(await cloud.SendAsync(line));
+                var answer = line.Trim().Length > 0 ? await cloud.SendAsync(line) : null;
+                if (answer != null)
+                    Console.WriteLine(answer);
             }
         }
     }

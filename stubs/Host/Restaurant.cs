@@ -49,6 +49,7 @@ namespace Host
 
     public class ModifierData
     {
+        public Guid Id { get; set; } = Guid.NewGuid();
         public string Product { get; set; }
         public decimal Amount { get; set; } = 1;
         public bool Deleted { get; set; }
@@ -100,7 +101,7 @@ namespace Host
         private OrderData Data(IOrder order) => Orders.Single(o => o.Id == order.Id);
 
         private ProductItem Item(ItemData i) => new ProductItem(i.Id, i.Deleted, i.ResultSum, i.TaxPercent, ProductNamed(i.Product),
-            i.Modifiers.Select(m => new ModifierItem(Guid.NewGuid(), m.Deleted, ProductNamed(m.Product), m.Amount)).ToList());
+            i.Modifiers.Select(m => new ModifierItem(m.Id, m.Deleted, ProductNamed(m.Product), m.Amount)).ToList());
 
         private IOrderRootItem RootItem(ItemData i) => i.Primary != null
             ? new CompoundItem(i.Id, i.Deleted, Item(i.Primary), Item(i.Secondary))

@@ -38,12 +38,13 @@ namespace Host
         {
             PluginContext.Log = new ConsoleLog();
             PluginContext.Operations = restaurant;
-            var context = listener.GetContextAsync();
+            var connection = listener.GetContextAsync();
             var pluginType = Assembly.Load("Resto.Front.Api.DojoPaymentPlugin").GetExportedTypes()
                 .Single(t => typeof(IFrontPlugin).IsAssignableFrom(t));
             var plugin = (IFrontPlugin)Activator.CreateInstance(pluginType);
-            ResellerId = (await context).Request.Headers["ResellerId"];
-            socket = (await (await context).AcceptWebSocketAsync(null)).WebSocket;
+            var context = await connection;
+            ResellerId = context.Request.Headers["ResellerId"];
+            socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
             return plugin;
         }
 

@@ -145,7 +145,8 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Tests
             Assert.Equal(new[] { "Burger", "Cola", "Service charge", "Margherita half", "Pepperoni half" }, bill["items"].Select(i => (string)i["name"]));
             var burger = bill["items"][0];
             Assert.Equal("1200 Mains", $"{burger["amountPerItem"]} {burger["category"][0]}");
-            Assert.Equal("Cheese", (string)Assert.Single(burger["modifiers"])["name"]);
+            var cheese = Assert.Single(burger["modifiers"]);
+            Assert.Equal("Cheese 150 1", $"{cheese["name"]} {cheese["amountPerModifier"]} {cheese["quantity"]}");
             Assert.Equal(new[] { Order1 }, Call("ListBillItems", new { sessionIds = new[] { Order1 } })["result"].Select(b => (string)b["sessionId"]));
             DojoPlugin.Default["AmountMultiplier"] = 0;
             Assert.Equal(27, (int)Call("GetBillItems", new { sessionId = Order1 })["result"]["totalAmount"]);

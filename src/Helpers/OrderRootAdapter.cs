@@ -82,7 +82,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Helpers
                 {
                     Id = m.Id.ToString(),
                     Name = m.Product.FullName,
-                    AmountPerModifier = m.Amount.GetDojoAmount(),
+                    AmountPerModifier = m.Price.GetDojoAmount(),
                     Quantity = (int)m.Amount,
                 };
             });

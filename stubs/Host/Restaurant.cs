@@ -36,7 +36,7 @@ namespace Host
         public string FullName => Name;
     }
 
-    public record ModifierItem(Guid Id, bool Deleted, IProduct Product, decimal Amount) : IOrderModifierItem;
+    public record ModifierItem(Guid Id, bool Deleted, IProduct Product, decimal Amount, decimal Price) : IOrderModifierItem;
     public record ServiceItem(Guid Id, bool Deleted, decimal ResultSum, decimal TaxPercent, IProduct Product) : IOrderServiceItem;
     public record CompoundItem(Guid Id, bool Deleted, IOrderCompoundItemComponent PrimaryComponent,
         IOrderCompoundItemComponent SecondaryComponent) : IOrderCompoundItem;
@@ -52,6 +52,7 @@ namespace Host
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Product { get; set; }
         public decimal Amount { get; set; } = 1;
+        public decimal Price { get; set; }
         public bool Deleted { get; set; }
     }
 
@@ -101,7 +102,7 @@ namespace Host
         private OrderData Data(IOrder order) => Orders.Single(o => o.Id == order.Id);
 
         private ProductItem Item(ItemData i) => new ProductItem(i.Id, i.Deleted, i.ResultSum, i.TaxPercent, ProductNamed(i.Product),
-            i.Modifiers.Select(m => new ModifierItem(m.Id, m.Deleted, ProductNamed(m.Product), m.Amount)).ToList());
+            i.Modifiers.Select(m => new ModifierItem(m.Id, m.Deleted, ProductNamed(m.Product), m.Amount, m.Price)).ToList());
 
         private IOrderRootItem RootItem(ItemData i) => i.Primary != null
             ? new CompoundItem(i.Id, i.Deleted, Item(i.Primary), Item(i.Secondary))

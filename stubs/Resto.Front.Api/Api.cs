@@ -204,5 +204,6 @@ namespace Resto.Front.Api.Data.Orders
         bool Deleted { get; }
         IProduct Product { get; }
         decimal Amount { get; }
+        decimal Price { get; }
     }
 }

@@ -218,6 +218,13 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Tests
             var printed = Printed(DojoPATResources.PaymentError);
             Assert.Contains($"WARNING Dojo Pay at Table: {DojoPATResources.CloseOrderScreenWrn}", printed);
             Assert.Contains($"ERROR Dojo Pay at Table: {DojoPATResources.PaymentError}", printed);
+            var paymentSystems = fixture.Restaurant.PaymentSystems.ToList();
+            fixture.Restaurant.PaymentSystems.Clear();
+            Call("LockSession", new { sessionId = Order1 });
+            var unprocessed = Pay(Order1, 100);
+            fixture.Restaurant.PaymentSystems.AddRange(paymentSystems);
+            AssertError(unprocessed, "PaymentNotRecorded", DojoPATResources.NeedToCloseOrderScreen);
+            Assert.Single(fixture.Restaurant.Orders.Single(o => o.Id == Guid.Parse(Order1)).Payments, p => p.Type == "DojoPAT");
             Call("LockSession", new { sessionId = ClosedOrder });
             AssertError(Pay(ClosedOrder, 100), "PaymentAlreadyRecorded", DojoPATResources.SessionRecorded);
             Call("UnlockSession", new { sessionId = ClosedOrder });

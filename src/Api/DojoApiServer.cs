@@ -331,6 +331,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
             var credentials = PluginContext.Operations.GetCredentials(request?.Params?.RequestorInfo?.GetWaiterId());
 
             var isSuccess = false;
+            IPaymentItem paymentItem = null;
 
             var order = PluginContext.Operations.GetOrderById(orderId);
             var paymentSum = request?.Params?.Payment?.BaseAmount.GetRegularAmount() ?? 0m;
@@ -343,7 +344,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
                 {
                     try
                     {
-                        var paymentItem = operations.AddExternalPaymentItem(paymentSum, false, additionalData, null,
+                        paymentItem = paymentItem ?? operations.AddExternalPaymentItem(paymentSum, false, additionalData, null,
                             paymentType, order, credentials);
 
                         operations.ProcessPrepay(order, paymentItem, credentials);

@@ -9,7 +9,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api {
         private DojoTablesConnector DojoConnector { get; set; }
         private DojoApiServer DojoApiServer { get; set; }
         private bool disposedValue;
-        private CancellationTokenSource CancellationTokenSource => new CancellationTokenSource();
+        private CancellationTokenSource CancellationTokenSource { get; } = new CancellationTokenSource();
 
         /// <summary>
         /// Created on first access. If the constructor throws, _instance stays null and the next
@@ -52,10 +52,11 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api {
             }
         }
         /// <summary>
-        /// Only marks the instance disposed; repeated calls change nothing.
+        /// Stops the connector and marks the instance disposed; repeated calls change nothing.
         /// </summary>
         private void Dispose(bool disposing) {
             if (!disposedValue) {
+                CancellationTokenSource.Cancel();
                 disposedValue = true;
             }
         }

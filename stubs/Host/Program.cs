@@ -66,7 +66,7 @@ namespace Host
 
         public void Dispose()
         {
-            socket?.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait();
+            socket?.Dispose();
             listener.Close();
         }
     }

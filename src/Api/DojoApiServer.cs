@@ -34,9 +34,9 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
             return TableSessionLockIds.Add(sessionId);
         }
 
-        private bool UnlockSession(Guid sessioId)
+        private bool UnlockSession(Guid sessionId)
         {
-            return TableSessionLockIds.Remove(sessioId);
+            return TableSessionLockIds.Remove(sessionId);
         }
 
         private void SetTableStatus(string tableName, TableStatus tableStatus)
@@ -200,13 +200,13 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
 
             await Task.Yield();
 
-            var tablesQuerable = Tables.AsQueryable();
+            var tablesQueryable = Tables.AsQueryable();
             if (request.Params.Statuses?.Any() == true)
             {
-                tablesQuerable = tablesQuerable.Where(x => request.Params.Statuses.Contains(x.Status));
+                tablesQueryable = tablesQueryable.Where(x => request.Params.Statuses.Contains(x.Status));
             }
 
-            return new ListTablesResponse(request.Id, tablesQuerable.ToList());
+            return new ListTablesResponse(request.Id, tablesQueryable.ToList());
         }
 
         public async Task<LockSessionResponse> AcceptMessageAsync(LockSessionRequest request)

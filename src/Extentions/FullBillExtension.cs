@@ -127,16 +127,16 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Extentions
             // one loses the last 7.
             if (!string.IsNullOrEmpty(DojoPlugin.Default.ReceiptUrl))
             {
-                string corectDescription = DojoPlugin.Default.ReceiptUrlDescription;
-                if (!string.IsNullOrEmpty(corectDescription) && corectDescription.Length > 28)
+                string description = DojoPlugin.Default.ReceiptUrlDescription;
+                if (!string.IsNullOrEmpty(description) && description.Length > 28)
                 {
-                    corectDescription = corectDescription.Substring(0, 28);
+                    description = description.Substring(0, 28);
                 }
 
                 yield return new ReceiptLineUrl(new ReceiptUrl
                 {
                     Url = DojoPlugin.Default.ReceiptUrl,
-                    Description = corectDescription,
+                    Description = description,
                     ShowQR = DojoPlugin.Default.ReceiptUrlShowQR,
                     ShowURL = DojoPlugin.Default.ReceiptUrlShowURL
                 });

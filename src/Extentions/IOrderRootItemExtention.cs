@@ -21,7 +21,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Extentions {
             return property != null ? (T)property.GetValue(order) : default;
         }
         public static int TaxAmount(this IOrderRootItem item) 
-            => ToOrderRootAdapter(item).Sum(i => i.TaxPercent * i.ResulSum / (100 + i.TaxPercent)).GetDojoAmount();
+            => ToOrderRootAdapter(item).Sum(i => i.TaxPercent * i.ResultSum / (100 + i.TaxPercent)).GetDojoAmount();
 
         /// <summary>
         /// Adapters without modifiers are skipped, so the result may be empty but never null.

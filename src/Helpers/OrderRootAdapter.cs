@@ -24,14 +24,14 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Helpers
         private string Name { get; }
         private decimal AmountPerItem { get; }
         internal decimal TaxPercent { get; }
-        internal decimal ResulSum { get; }
+        internal decimal ResultSum { get; }
         internal string Category { get; }
         public List<BillItemModifier> Modifiers { get; }
 
         private OrderRootAdapter(IOrderRootItem item)
         {
             Id = item.Id;
-            // AmountPerItem and ResulSum both take ResultSum. ToBillItem sends the item with
+            // AmountPerItem and ResultSum both take the item's ResultSum. ToBillItem sends the item with
             // Quantity 1, so the terminal line total matches the order line total.
             AmountPerItem = item.PropertyByName<decimal>("ResultSum");
             // A missing tax percent counts as 0 and only logs a warning. Such items add nothing to
@@ -40,7 +40,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Helpers
             if (TaxPercent == 0)
                 PluginContext.Log.WarnFormat("Product {0}: 0% tax", item.Id);
 
-            ResulSum = item.PropertyByName<decimal>("ResultSum");
+            ResultSum = item.PropertyByName<decimal>("ResultSum");
 
             if (item.PropertyByName<IProduct>(nameof(IOrderProductItem.Product)) is IProduct product)
             {
@@ -111,6 +111,6 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Helpers
         /// decimal and is converted once, so truncation happens once rather than per item.
         /// </summary>
         public static int TaxAmount(IEnumerable<OrderRootAdapter> adapters)
-            => adapters.Sum(i => i.TaxPercent * i.ResulSum / (100 + i.TaxPercent)).GetDojoAmount();
+            => adapters.Sum(i => i.TaxPercent * i.ResultSum / (100 + i.TaxPercent)).GetDojoAmount();
     }
 }

@@ -338,9 +338,9 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Api
             PluginContext.Operations.ExecuteContinuousOperation(operations =>
             {
                 operations.CreateEditSession();
-                var startProcess = DateTime.Now.AddMilliseconds(DojoPlugin.Default.PaymentProcessingTimeout);
+                var deadline = DateTime.Now.AddMilliseconds(DojoPlugin.Default.PaymentProcessingTimeout);
                 var isAlreadyShowMessage = false;
-                while (!isSuccess && DateTime.Now < startProcess)
+                while (!isSuccess && DateTime.Now < deadline)
                 {
                     try
                     {

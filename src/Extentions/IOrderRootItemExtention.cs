@@ -14,11 +14,11 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Extentions {
         /// Matches a public instance property of the runtime type by exact, case-sensitive name.
         /// Returns default(T) if none exists; the cast throws if the value is not a T.
         /// </summary>
-        public static T PropertyByName<T>(this IOrderRootItem order, string propName) {
-            var property = order.GetType()
+        public static T PropertyByName<T>(this IOrderRootItem item, string propName) {
+            var property = item.GetType()
                     .GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
                     .Where(p => p.Name.Equals(propName)).FirstOrDefault();
-            return property != null ? (T)property.GetValue(order) : default;
+            return property != null ? (T)property.GetValue(item) : default;
         }
         public static int TaxAmount(this IOrderRootItem item) 
             => ToOrderRootAdapter(item).Sum(i => i.TaxPercent * i.ResultSum / (100 + i.TaxPercent)).GetDojoAmount();

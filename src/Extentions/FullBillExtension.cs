@@ -27,7 +27,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Extentions
                 }
                 catch (Exception ex)
                 {
-                    PluginContext.Log.Error($"Can't read logo file", ex);
+                    PluginContext.Log.Error("Can't read logo file", ex);
                 }
                 if (!string.IsNullOrEmpty(logoSVG))
                 {

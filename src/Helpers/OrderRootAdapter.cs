@@ -44,8 +44,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Helpers
 
             if (item.PropertyByName<IProduct>(nameof(IOrderProductItem.Product)) is IProduct product)
             {
-                var category = GetProductGroup(product)?.Name;
-                Category = category;
+                Category = GetProductGroup(product)?.Name;
                 Name = product.Name ?? product.Id.ToString();
             }
 

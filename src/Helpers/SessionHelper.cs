@@ -80,15 +80,13 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Helpers
 
         private Bill GetBillPrototype(IOrder order)
         {
-            var resultTotalin = order.ResultSum.GetDojoAmount();
-
             // Deleted items are excluded from both tax and items. A null Items list gives tax 0
             // and an empty item list.
             var validItems = order.Items?.Where(item => !item.Deleted);
 
             var result = new Bill()
             {
-                TotalAmount = resultTotalin,
+                TotalAmount = order.ResultSum.GetDojoAmount(),
                 TaxAmount = validItems?.Sum(i => i.TaxAmount()) ?? 0,
                 PaidAmount = order.Payments.Where(p => p.Status == PaymentStatus.Paid).Sum(p => p.Sum).GetDojoAmount(),
                 Currency = DojoPlugin.Default.Currency,

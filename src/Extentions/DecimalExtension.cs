@@ -12,7 +12,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Extentions
         private static int AmountMultiplier => (DojoPlugin.Default.AmountMultiplier == 0) ? 1 : DojoPlugin.Default.AmountMultiplier;
 
         /// <summary>
-        /// Convert deciaml sum to matched format int for Dojo
+        /// Convert decimal sum to matched format int for Dojo
         /// </summary>
         /// <param name="sum"></param>
         /// <returns>int value</returns>
@@ -28,7 +28,7 @@ namespace Resto.Front.Api.DojoPaymentPlugin.Extentions
         }
 
         /// <summary>
-        /// Convert ind sum from Dojo format to Regular decimal
+        /// Convert int sum from Dojo format to Regular decimal
         /// </summary>
         /// <param name="sum"></param>
         /// <returns>decimal value</returns>
